@@ -73,7 +73,7 @@ public static class BugReport
     }
 
     /// <summary>A crash the game recorded itself, if the newest run (or last_run) log shows one.</summary>
-    public static (string Log, DateTime When)? LastCrash()
+    public static (string File, DateTime Time)? LastCrash()
     {
         try
         {

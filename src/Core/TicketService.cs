@@ -176,7 +176,7 @@ public sealed class TicketService : IDisposable
                     if (cmd == 12) // a room member's signalling address
                     {
                         var h = RpcnClient.ParseSignalingHelper(data);
-                        if (h is { } hh) events.Enqueue($"helper {hh.username} {hh.address.MapToIPv4()} {hh.port}");
+                        if (h is { } hh) events.Enqueue($"helper {hh.HelperId} {hh.Addr.MapToIPv4()} {hh.Port}");
                         return;
                     }
                     var line = cmd == 10 ? RpcnClient.MessageLine(data) : c.ApplyFriendNotification(cmd, data);

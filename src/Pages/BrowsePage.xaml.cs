@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MNRLauncher.Core;
-using MNRLauncher.Controls;
 
 namespace MNRLauncher.Pages;
 

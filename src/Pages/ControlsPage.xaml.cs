@@ -244,7 +244,7 @@ public partial class ControlsPage : UserControl, IRefresh
                 // The hat reports hundredths of a degree; 27000 gives 3 (left), and 35000 rounds
                 // to 4, which wraps to 0 (up).
                 int dir = (int)Math.Round(now.dwPOV / 9000.0) % 4;             // 0 up, 1 right, 2 down, 3 left
-                Add(new Binding { Control = row.Def.Id, Device = d.Key, Kind = "pov", Index = dir });
+                Add(new Binding { Control = row.Def.Id, Device = d.Key, Kind = "hat", Index = dir });
                 return;
             }
             for (int a = 0; a < Math.Max(d.Axes, 2) && a < 6; a++)

@@ -1,0 +1,36 @@
+using System.Runtime.CompilerServices;
+using MNRLauncher.Core;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MNRLauncher.Tests;
+
+/// <summary>
+/// Paths.Root is read once per process from MNR_ROOT: it is pointed at a fresh folder before
+/// anything touches Paths, and every test starts from it emptied.
+/// </summary>
+public abstract class RootTest
+{
+    [ModuleInitializer]
+    internal static void PointRoot()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "mnr-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("MNR_ROOT", dir);
+    }
+
+    protected RootTest()
+    {
+        foreach (var d in Directory.GetDirectories(Paths.Root)) Directory.Delete(d, true);
+        foreach (var f in Directory.GetFiles(Paths.Root)) File.Delete(f);
+    }
+
+    /// <summary>Writes a file under the root (folders made as needed) and returns its path.</summary>
+    protected static string Put(string relative, string text = "x")
+    {
+        var path = Path.Combine(Paths.Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+}
