@@ -59,6 +59,20 @@ public class SetupTests : RootTest
     }
 
     [Fact]
+    public async Task TheUpdatePackageIsInstalledAndAnotherTitlesRefused()
+    {
+        string other = Path.Combine(Paths.Root, "other.pkg"), update = Path.Combine(Paths.Root, "update.pkg");
+        PkgBuilder.Write(other, "EP9000-BCES00701_00-MNRPATCH00000111", 3, ("USRDIR/EBOOT.BIN", [1]));
+        await Assert.ThrowsAsync<IOException>(() => GameSetup.InstallUpdate(other, (_, _) => { }, default));
+        Assert.False(GameSetup.UpdateDone);
+
+        PkgBuilder.Write(update, "UP9000-BCUS98167_00-MNRPATCH00000111", 3, ("USRDIR", null), ("USRDIR/EBOOT.BIN", [1, 2, 3]));
+        await GameSetup.InstallUpdate(update, (_, _) => { }, default);
+        Assert.True(GameSetup.UpdateDone);
+        await GameSetup.InstallUpdate("", (_, _) => { }, default);   // done: nothing to pick
+    }
+
+    [Fact]
     public void TheSystemUpdateFileEnablesVoiceChat()
     {
         string pup = Put("downloads/firmware 4.91.pup", "SCEUF");
