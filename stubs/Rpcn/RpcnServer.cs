@@ -1,6 +1,6 @@
 // Stand-in for RPCN, the RPCS3 Network Control server (np.rpcs3.net:31313): the TLS packet
 // protocol of the launcher's RpcnClient, for the commands it sends — account creation, token
-// resend, sign-in with the friend lists, user tickets, friend requests. Accounts live in memory;
+// resend, sign-in with the friend lists, user tickets, friend requests and removals. Accounts live in memory;
 // the e-mail carrying an account's token is printed and kept in Mail instead of sent.
 using System.Net;
 using System.Net.Security;
@@ -137,6 +137,15 @@ public sealed class RpcnServer : IDisposable
                 var to = Find(Str(b, ref p));
                 if (to == null) return [NotFound];
                 me.Asked.Add(to.Npid);
+                return [0];
+            }
+            case 9: // RemoveFriend: npid. Undoes a request or a friendship, both ways.
+            {
+                if (me == null) return [Unauthorized];
+                var who = Find(Str(b, ref p));
+                if (who == null) return [NotFound];
+                me.Asked.Remove(who.Npid);
+                who.Asked.Remove(me.Npid);
                 return [0];
             }
             case 28: // RequestTicket: service id, cookie size, cookie
