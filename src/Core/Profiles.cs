@@ -41,9 +41,9 @@ public static class Profiles
     public static Profile Active(Settings s)
     {
         var folder = Path.Combine(Dir, s.ActiveProfile);
-        return s.ActiveProfile.Length > 0 && Directory.Exists(folder)
-            ? new Profile { Name = s.ActiveProfile, Folder = folder, Active = true }
-            : new Profile { Folder = DefaultFolder, Active = true };
+        var p = s.ActiveProfile.Length > 0 && Directory.Exists(folder) ? new Profile { Name = s.ActiveProfile, Folder = folder } : Default;
+        p.Active = true;
+        return p;
     }
 
     /// <summary>Makes a new profile, with a copy of <paramref name="from"/>'s saves when given.
