@@ -63,6 +63,9 @@ public static class Updater
 
     // --- GitHub API -------------------------------------------------------------------
 
+    /// <summary>GitHub's API, or the address MNR_GITHUB_API gives (a stand-in on this machine).</summary>
+    private static string Api => Environment.GetEnvironmentVariable("MNR_GITHUB_API") is { Length: > 0 } api ? api.TrimEnd('/') : "https://api.github.com";
+
     private static HttpClient Client(string token)
     {
         // Follow redirects: the asset API answers with a redirect to its storage.
@@ -93,8 +96,8 @@ public static class Updater
     {
         // A pinned tag is escaped because tags may hold characters that would break the path.
         string url = tag == null
-            ? $"https://api.github.com/repos/{repo}/releases/latest"
-            : $"https://api.github.com/repos/{repo}/releases/tags/{Uri.EscapeDataString(tag)}";
+            ? $"{Api}/repos/{repo}/releases/latest"
+            : $"{Api}/repos/{repo}/releases/tags/{Uri.EscapeDataString(tag)}";
         using var r = await h.GetAsync(url, ct);
         // 404 and 401 get readable messages before the generic status check turns anything else
         // into an HttpRequestException.
@@ -114,7 +117,7 @@ public static class Updater
     {
         // The API-asset URL (not the browser link): the Accept header picks the raw bytes.
         using var req = new HttpRequestMessage(HttpMethod.Get,
-            $"https://api.github.com/repos/{repo}/releases/assets/{assetId}");
+            $"{Api}/repos/{repo}/releases/assets/{assetId}");
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/octet-stream"));
         // Headers-only completion lets the body stream to disk instead of being buffered whole in
         // memory.
