@@ -84,11 +84,9 @@ public class SetupTests : RootTest
     // The stand-in build as the release's build script, with a compiler file and (unless told) the update's EBOOT.BIN.
     static void Runtime(bool eboot)
     {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "stubs/RuntimeBuild/build.sh"))) d = d.Parent!;
         string script = Path.Combine(Paths.ReDir, "recomp", "build.cmd");
         Directory.CreateDirectory(Path.GetDirectoryName(script)!);
-        File.Copy(Path.Combine(d.FullName, "stubs/RuntimeBuild/build.sh"), script);
+        File.Copy(Stub("RuntimeBuild/build.sh"), script);
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Put("re/tools/llvm/bin/clang.exe");
         if (eboot) Put("hdd0/game/BCUS98167/USRDIR/EBOOT.BIN", "1.11 code");

@@ -33,4 +33,12 @@ public abstract class RootTest
         File.WriteAllText(path, text);
         return path;
     }
+
+    /// <summary>The path of a file under the project's stubs/ folder.</summary>
+    protected static string Stub(string relative)
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "stubs", relative))) d = d.Parent!;
+        return Path.Combine(d.FullName, "stubs", relative);
+    }
 }
