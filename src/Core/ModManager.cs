@@ -51,7 +51,7 @@ public class Mod
 /// </summary>
 public static class ModManager
 {
-    private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
+    internal static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, WriteIndented = true };
 
     /// <summary>All mods on disk, enabled ones first, in load order. Unknown folders are listed as disabled.</summary>
     public static List<Mod> Scan(Settings settings)

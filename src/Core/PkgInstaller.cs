@@ -75,6 +75,8 @@ public static class PkgInstaller
         string dest = ModManager.Unique(Path.Combine(modsDir, ModManager.SafeName(Path.GetFileNameWithoutExtension(file))));
         string filesDir = Path.Combine(dest, "files");
         Directory.CreateDirectory(filesDir);
+        File.WriteAllText(Path.Combine(dest, "mod.json"),
+            System.Text.Json.JsonSerializer.Serialize(new ModInfo { Name = Path.GetFileNameWithoutExtension(file) }, ModManager.JsonOpts));
         var skipped = new List<string>();
         int files = 0;
         foreach (var item in items.Where(i => !i.Folder))

@@ -72,5 +72,12 @@ public class PkgTests : RootTest
         Assert.Equal(("Neon Karts", "Neon Karts", 2, 2), (res.Name, mod.Id, res.Files, mod.FileCount));
         Assert.Equal([2, 3], File.ReadAllBytes(Path.Combine(mod.FilesDir, "karts", "neon.bin")));
         Assert.Equal(["PARAM.SFO", "USRDIR/EBOOT.BIN"], res.Skipped);
+
+        // Exported and imported again, it is the same mod: its files are back under files/.
+        var zip = Path.Combine(Paths.Root, "neon.zip");
+        ModManager.Export(mod, zip);
+        var back = ModManager.Import(zip);
+        Assert.Equal([2, 3], File.ReadAllBytes(Path.Combine(back, "files", "karts", "neon.bin")));
+        Assert.Equal("Neon Karts", ModManager.Scan(new Settings()).Single(m => m.Folder == back).Info.Name);
     }
 }
