@@ -33,7 +33,7 @@ public static class Profiles
             list.AddRange(Directory.GetDirectories(Dir).Order(StringComparer.OrdinalIgnoreCase)
                 .Select(d => new Profile { Name = Path.GetFileName(d), Folder = d }));
         var active = Active(s);
-        foreach (var p in list) p.Active = p.Name == active.Name;
+        foreach (var p in list) p.Active = string.Equals(p.Name, active.Name, StringComparison.OrdinalIgnoreCase);
         return list;
     }
 
