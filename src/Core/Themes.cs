@@ -33,6 +33,7 @@ public static class Themes
         }
         r["Bg"] = Brush(t.Bg);
         r["Panel"] = Brush(t.PanelHi);
+        r["CardBackgroundFillColorDefaultBrush"] = Brush(t.PanelHi);
         r["Line"] = Brush(t.Accent2, 0x50);
         r["Accent"] = Brush(t.Accent);
         r["SubText"] = Brush("#A8ADC0");
