@@ -48,7 +48,7 @@ public class Settings
     public string BrowserUrl { get; set; } = "https://mnr.example";
 
     public string Theme { get; set; } = "";
-    public string CrashSeen { get; set; } = "";                // the crashed run log last dismissed
+    public string CrashSeen { get; set; } = "";                // the crashed run log last dismissed, with its write time
     public string CreationsServer { get; set; } = "";          // whose published creations are in place
     public string LatestRelease { get; set; } = "";
     public string LatestNotes { get; set; } = "";

@@ -97,9 +97,10 @@ public partial class PlayPage : UserControl, IRefresh
         loadingAccounts = false;
 
         var crash = BugReport.LastCrash();
-        // The card shows only for a crash newer than the one dismissed; the text is still filled
-        // when hidden so it is ready.
-        CrashCard.Visibility = crash != null && crash.Value.File != s.CrashSeen ? Visibility.Visible : Visibility.Collapsed;
+        // The card shows only for a crash newer than the one dismissed, remembered by its log's name
+        // and write time since every run writes last_run.txt; the text is still filled when hidden
+        // so it is ready.
+        CrashCard.Visibility = crash != null && $"{crash.Value.File} {crash.Value.Time:O}" != s.CrashSeen ? Visibility.Visible : Visibility.Collapsed;
         if (crash != null)
         {
             CrashText.Text = $"The session of {crash.Value.Time:d MMM, HH:mm} ended in a crash. " +
@@ -193,7 +194,7 @@ public partial class PlayPage : UserControl, IRefresh
         var crash = BugReport.LastCrash();
         if (crash != null)
         {
-            MainWindow.Settings.CrashSeen = crash.Value.File;
+            MainWindow.Settings.CrashSeen = $"{crash.Value.File} {crash.Value.Time:O}";
             MainWindow.Settings.Save();
         }
         CrashCard.Visibility = Visibility.Collapsed;
