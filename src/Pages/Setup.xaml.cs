@@ -85,6 +85,7 @@ public partial class SetupPage : UserControl, IRefresh
         }
         Busy(true);
         Log.Text = "";
+        string? error = null;
         try
         {
             // The system update file is optional and copied first, so a later failure does not
@@ -106,15 +107,15 @@ public partial class SetupPage : UserControl, IRefresh
             if (!GameSetup.BuildDone) await GameSetup.Build(Report, AddLog, cts!.Token);
             Report("The game is ready to play.", 1);
         }
-        catch (OperationCanceledException) { Status.Text = "Cancelled. Set up continues where it stopped."; }
-        catch (Exception ex) { Status.Text = ex.Message; }
+        catch (OperationCanceledException) { error = "Cancelled. Set up continues where it stopped."; }
+        catch (Exception ex) { error = ex.Message; }
         finally
         {
             Busy(false);
             Refresh();
-            // Refresh clears the status unless everything is complete, so the ready message is set
-            // again after it.
-            if (GameSetup.Complete) Status.Text = "The game is ready to play.";
+            // Refresh clears the status unless everything is complete, so a failed or cancelled run's
+            // message is set again after it.
+            if (error != null) Status.Text = error;
             MainWindow.SetupChanged();
         }
     }
@@ -124,6 +125,7 @@ public partial class SetupPage : UserControl, IRefresh
         if (GameRunner.IsRunning) { Status.Text = "Close the game first."; return; }
         Busy(true);
         Log.Text = "";
+        string? error = null;
         try
         {
             await GameSetup.EnsureTools(Report, cts!.Token);
@@ -132,9 +134,9 @@ public partial class SetupPage : UserControl, IRefresh
             try { File.Delete(Paths.GameExe); } catch (IOException) { }
             await GameSetup.Build(Report, AddLog, cts!.Token);
         }
-        catch (OperationCanceledException) { Status.Text = "Cancelled."; }
-        catch (Exception ex) { Status.Text = ex.Message; }
-        finally { Busy(false); Refresh(); MainWindow.SetupChanged(); }
+        catch (OperationCanceledException) { error = "Cancelled."; }
+        catch (Exception ex) { error = ex.Message; }
+        finally { Busy(false); Refresh(); if (error != null) Status.Text = error; MainWindow.SetupChanged(); }
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => cts?.Cancel();
