@@ -7,7 +7,6 @@
 //   dotnet run --project stubs/CreationServer -- --port 10050 --folder DIR [--upstream DIR]
 // or in-process: new Server(port, folder, upstream).Start().
 using System.Collections.Specialized;
-using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -15,76 +14,43 @@ using System.Xml.Linq;
 namespace CreationServer;
 
 /// <summary>The stand-in, listening on the loopback address until disposed.</summary>
-public sealed class Server : IDisposable
+public sealed class Server : Stubs.HttpStandIn
 {
-    private readonly HttpListener listener = new();
     private readonly string folder;
     private readonly string? upstream;
 
     /// <summary>Serves <paramref name="folder"/> on <paramref name="port"/>; imports from
     /// <paramref name="upstream"/> when given.</summary>
     public Server(int port, string folder, string? upstream = null)
+        // Both names of the loopback address: the launcher keys a server's creations by the name
+        // it is given, so switching between the two is switching servers.
+        : base($"http://127.0.0.1:{port}/", $"http://localhost:{port}/")
     {
         this.folder = folder;
         this.upstream = upstream;
-        // Both names of the loopback address: the launcher keys a server's creations by the name
-        // it is given, so switching between the two is switching servers.
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Prefixes.Add($"http://localhost:{port}/");
     }
 
     public static void Main(string[] args)
     {
-        string? Arg(string name) { int i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? args[i + 1] : null; }
-        var port = int.Parse(Arg("--port") ?? "10050");
-        using var server = new Server(port, Arg("--folder") ?? throw new ArgumentException("--folder DIR is needed"), Arg("--upstream"));
+        var port = int.Parse(Arg(args, "--port") ?? "10050");
+        using var server = new Server(port, Arg(args, "--folder") ?? throw new ArgumentException("--folder DIR is needed"), Arg(args, "--upstream"));
         server.Start();
         Console.WriteLine($"Creation server stand-in on http://127.0.0.1:{port}/");
         Thread.Sleep(Timeout.Infinite);
     }
 
-    /// <summary>Starts answering requests.</summary>
-    public void Start()
+    protected override (int Status, byte[] Body) Answer(string method, string[] path, NameValueCollection q) => (method, path) switch
     {
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = await listener.GetContextAsync(); }
-                catch (Exception) { return; }   // closed
-                _ = Task.Run(() => Answer(c));
-            }
-        });
-    }
-
-    public void Dispose() => listener.Close();
-
-    private void Answer(HttpListenerContext c)
-    {
-        var q = c.Request.QueryString;
-        var path = c.Request.Url!.AbsolutePath.Trim('/').Split('/');
-        try
-        {
-            var (status, body) = (c.Request.HttpMethod, path) switch
-            {
-                ("GET", ["player_creations", var x]) when x.EndsWith(".xml") => Xml(x[..^4]),
-                ("GET", ["player_creations", var id, "data.bin"]) => Read(id, "data.bin"),
-                ("GET", ["player_creations", var id, "preview_image.png"]) => Read(id, "preview.png"),
-                // The launcher reads the first words: "mnrpc import" when it can fetch what it lacks.
-                ("GET", ["mnrpc", "caps"]) => (200, Encoding.UTF8.GetBytes(upstream != null ? "mnrpc import" : "mnrpc")),
-                ("POST", ["mnrpc", "import"]) => Import(q["id"]),
-                ("GET", ["api", "creations"]) => List(q),
-                ("GET", ["api", "creations", var id, "preview.png"]) => Read(id, "preview.png"),
-                _ => (404, [])
-            };
-            c.Response.StatusCode = status;
-            c.Response.OutputStream.Write(body);
-        }
-        catch (Exception) { c.Response.StatusCode = 500; }
-        finally { c.Response.Close(); }
-    }
+        ("GET", ["player_creations", var x]) when x.EndsWith(".xml") => Xml(x[..^4]),
+        ("GET", ["player_creations", var id, "data.bin"]) => Read(id, "data.bin"),
+        ("GET", ["player_creations", var id, "preview_image.png"]) => Read(id, "preview.png"),
+        // The launcher reads the first words: "mnrpc import" when it can fetch what it lacks.
+        ("GET", ["mnrpc", "caps"]) => (200, Encoding.UTF8.GetBytes(upstream != null ? "mnrpc import" : "mnrpc")),
+        ("POST", ["mnrpc", "import"]) => Import(q["id"]),
+        ("GET", ["api", "creations"]) => List(q),
+        ("GET", ["api", "creations", var id, "preview.png"]) => Read(id, "preview.png"),
+        _ => (404, [])
+    };
 
     // Only a number names a creation's folder, so no request reaches outside the folder.
     private static string? Dir(string root, string? id) => int.TryParse(id, out var n) && n >= 0 ? Path.Combine(root, n.ToString()) : null;

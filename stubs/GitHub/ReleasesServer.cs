@@ -5,70 +5,36 @@
 // is served from the one folder. Started as
 //   dotnet run --project stubs/GitHub -- --port 8080 --folder DIR
 // or in-process: new ReleasesServer(port, folder).Start().
-using System.Net;
+using System.Collections.Specialized;
 using System.Text.Json;
 
 namespace GitHub;
 
 /// <summary>The stand-in, listening on the loopback address until disposed.</summary>
-public sealed class ReleasesServer : IDisposable
+public sealed class ReleasesServer : Stubs.HttpStandIn
 {
-    private readonly HttpListener listener = new();
     private readonly string folder;
 
     /// <summary>Serves <paramref name="folder"/> on <paramref name="port"/>.</summary>
-    public ReleasesServer(int port, string folder)
-    {
-        this.folder = folder;
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-    }
+    public ReleasesServer(int port, string folder) : base($"http://127.0.0.1:{port}/") => this.folder = folder;
 
     public static void Main(string[] args)
     {
-        string? Arg(string name) { int i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? args[i + 1] : null; }
-        var port = int.Parse(Arg("--port") ?? "8080");
-        using var server = new ReleasesServer(port, Arg("--folder") ?? throw new ArgumentException("--folder DIR is needed"));
+        var port = int.Parse(Arg(args, "--port") ?? "8080");
+        using var server = new ReleasesServer(port, Arg(args, "--folder") ?? throw new ArgumentException("--folder DIR is needed"));
         server.Start();
         Console.WriteLine($"GitHub releases stand-in on http://127.0.0.1:{port}/ (MNR_GITHUB_API=http://127.0.0.1:{port})");
         Thread.Sleep(Timeout.Infinite);
     }
 
-    /// <summary>Starts answering requests.</summary>
-    public void Start()
+    // A tag in the path comes escaped, as Updater sends it.
+    protected override (int Status, byte[] Body) Answer(string method, string[] path, NameValueCollection query) => (method, path) switch
     {
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = await listener.GetContextAsync(); }
-                catch (Exception) { return; }   // closed
-                _ = Task.Run(() => Answer(c));
-            }
-        });
-    }
-
-    public void Dispose() => listener.Close();
-
-    private void Answer(HttpListenerContext c)
-    {
-        var path = c.Request.Url!.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
-        try
-        {
-            var (status, body) = (c.Request.HttpMethod, path) switch
-            {
-                ("GET", ["repos", _, _, "releases", "latest"]) => Release(Tags().LastOrDefault()),
-                ("GET", ["repos", _, _, "releases", "tags", var tag]) => Release(Tags().FirstOrDefault(t => t == tag)),
-                ("GET", ["repos", _, _, "releases", "assets", var id]) => Asset(id),
-                _ => (404, [])
-            };
-            c.Response.StatusCode = status;
-            c.Response.OutputStream.Write(body);
-        }
-        catch (Exception) { c.Response.StatusCode = 500; }
-        finally { c.Response.Close(); }
-    }
+        ("GET", ["repos", _, _, "releases", "latest"]) => Release(Tags().LastOrDefault()),
+        ("GET", ["repos", _, _, "releases", "tags", var tag]) => Release(Tags().FirstOrDefault(t => t == Uri.UnescapeDataString(tag))),
+        ("GET", ["repos", _, _, "releases", "assets", var id]) => Asset(id),
+        _ => (404, [])
+    };
 
     // Only the folder's own sub-folders are releases, so no request reaches outside it.
     private string[] Tags() => Directory.GetDirectories(folder).Select(Path.GetFileName).OfType<string>().Order(StringComparer.Ordinal).ToArray();
