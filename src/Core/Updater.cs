@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Application = System.Windows.Application;
@@ -411,21 +410,9 @@ public static class Updater
         [JsonIgnore]
         public string Token
         {
-            get
-            {
-                // No stored value means no token, without attempting to decrypt.
-                if (TokenProtected.Length == 0) return "";
-                try
-                {
-                    return Encoding.UTF8.GetString(
-                        ProtectedData.Unprotect(Convert.FromBase64String(TokenProtected), null, DataProtectionScope.CurrentUser));
-                }
-                catch (Exception) { return ""; }
-            }
+            get => Settings.Unprotect(TokenProtected);
             // Clearing the token stores an empty string, not an encrypted empty value.
-            set => TokenProtected = string.IsNullOrEmpty(value)
-                ? ""
-                : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
+            set => TokenProtected = Settings.Protect(value);
         }
 
         /// <summary>
