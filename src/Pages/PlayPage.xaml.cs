@@ -97,10 +97,9 @@ public partial class PlayPage : UserControl, IRefresh
         loadingAccounts = false;
 
         var crash = BugReport.LastCrash();
-        // The card shows only for a crash newer than the one dismissed, remembered by its log's name
-        // and write time since every run writes last_run.txt; the text is still filled when hidden
-        // so it is ready.
-        CrashCard.Visibility = crash != null && $"{crash.Value.File} {crash.Value.Time:O}" != s.CrashSeen ? Visibility.Visible : Visibility.Collapsed;
+        // The card shows only for a crash newer than the one dismissed; the text is still filled
+        // when hidden so it is ready.
+        CrashCard.Visibility = crash != null && Seen(crash.Value) != s.CrashSeen ? Visibility.Visible : Visibility.Collapsed;
         if (crash != null)
         {
             CrashText.Text = $"The session of {crash.Value.Time:d MMM, HH:mm} ended in a crash. " +
@@ -189,12 +188,16 @@ public partial class PlayPage : UserControl, IRefresh
 
     private void Report_Click(object sender, RoutedEventArgs e) => BugReport.MakeAndShow();
 
+    // A crash as Settings.CrashSeen remembers it: its log's name and write time, since every run
+    // writes last_run.txt.
+    private static string Seen((string File, DateTime Time) crash) => $"{crash.File} {crash.Time:O}";
+
     private void Dismiss_Click(object sender, RoutedEventArgs e)
     {
         var crash = BugReport.LastCrash();
         if (crash != null)
         {
-            MainWindow.Settings.CrashSeen = $"{crash.Value.File} {crash.Value.Time:O}";
+            MainWindow.Settings.CrashSeen = Seen(crash.Value);
             MainWindow.Settings.Save();
         }
         CrashCard.Visibility = Visibility.Collapsed;
