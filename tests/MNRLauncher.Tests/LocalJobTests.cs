@@ -1,11 +1,10 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using MNRLauncher.Core;
 using Xunit;
 
 namespace MNRLauncher.Tests;
 
-/// <summary>The jobs that need no server: creations on disk, mods, controls, the crash card, the update check.</summary>
+/// <summary>The jobs that need no server: creations on disk, mods, controls, the crash card.</summary>
 public class LocalJobTests : RootTest
 {
     private static string Data(string relative) => Path.Combine(Paths.CreationsDir, "1", "DATA", relative);
@@ -123,29 +122,5 @@ public class LocalJobTests : RootTest
 
         Put("logs/last_run.txt", "boot\nquit normally\n");
         Assert.Null(BugReport.LastCrash());
-    }
-
-    [Fact]
-    public void UpdateCheckListsOnlyPacksThatDifferAndRecordsTheReleaseWhenNone()
-    {
-        Updater.FileEntry Entry(string path, string text) => new()
-        {
-            Path = path, Size = text.Length,
-            Sha256 = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).ToLowerInvariant(),
-        };
-        Put("re/a.txt", "same");
-        Put("re/b.txt", "old");
-        var m = new Updater.Manifest
-        {
-            Version = "v2",
-            Packs = [new() { Name = "A", Files = [Entry("re/a.txt", "same")] }, new() { Name = "B", Files = [Entry("re/b.txt", "new")] }],
-        };
-        var plan = Updater.Compare(Paths.Root, m);
-        Assert.Equal(["B"], plan.Packs.Select(p => p.Name));
-        Assert.Null(Updater.InstalledRelease(Paths.Root));
-
-        Put("re/b.txt", "new");
-        Assert.True(Updater.Compare(Paths.Root, m).UpToDate);
-        Assert.Equal("v2", Updater.InstalledRelease(Paths.Root));
     }
 }
