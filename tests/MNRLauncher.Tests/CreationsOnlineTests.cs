@@ -1,6 +1,4 @@
 using System.Buffers.Binary;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using CreationServer;
@@ -21,10 +19,7 @@ public class CreationsOnlineTests : RootTest, IDisposable
     // A stand-in serving Held on a free port, and settings pointed at it.
     private Settings Serve(string? upstream = null)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = FreePort();
         var x = new Server(port, Held, upstream);
         x.Start();
         servers.Add(x);

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using GitHub;
@@ -19,10 +17,7 @@ public class UpdateTests : RootTest, IDisposable
     // The stand-in serving Releases on a free port, and MNR_GITHUB_API pointed at it.
     public UpdateTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = FreePort();
         Directory.CreateDirectory(Releases);
         (server = new ReleasesServer(port, Releases)).Start();
         Environment.SetEnvironmentVariable("MNR_GITHUB_API", $"http://127.0.0.1:{port}");
