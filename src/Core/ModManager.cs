@@ -85,9 +85,10 @@ public static class ModManager
         // Archives made by zipping a folder usually hold everything under one top folder — strip it.
         string strip = "";
         var tops = zip.Entries.Select(e => e.FullName.Replace('\\', '/').Split('/')[0]).Distinct().ToList();
-        // Strip only when every entry shares one top folder and none sits at the archive root, so
-        // "a/x" and "a/y" unpack as "x" and "y" but "a/x" with "b.txt" keeps "a/".
-        if (tops.Count == 1 && zip.Entries.All(e => e.FullName.Replace('\\', '/').Contains('/'))) strip = tops[0] + "/";
+        // Strip only when every entry shares one top folder other than a mod's own "files" and none
+        // sits at the archive root, so "a/x" and "a/y" unpack as "x" and "y" but "a/x" with "b.txt"
+        // keeps "a/".
+        if (tops.Count == 1 && tops[0] != "files" && zip.Entries.All(e => e.FullName.Replace('\\', '/').Contains('/'))) strip = tops[0] + "/";
         foreach (var entry in zip.Entries)
         {
             string rel = entry.FullName.Replace('\\', '/');

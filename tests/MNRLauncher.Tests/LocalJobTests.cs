@@ -86,6 +86,11 @@ public class LocalJobTests : RootTest
         Assert.Equal([true, true, false], mods.Select(m => m.Enabled));
         var conflict = Assert.Single(ModManager.Conflicts(mods.Where(m => m.Enabled)));
         Assert.Equal($"{Path.Combine("DATA", "x.bin")}: Small wins over Big", conflict);
+
+        // A mod of files alone keeps its files folder through export and import.
+        File.Delete(Path.Combine(again, "mod.json"));
+        ModManager.Export(ModManager.Scan(s).First(m => m.Folder == again), exported);
+        Assert.True(File.Exists(Path.Combine(ModManager.Import(exported), "files", "DATA", "x.bin")));
     }
 
     [Fact]
