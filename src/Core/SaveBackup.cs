@@ -28,8 +28,9 @@ public static class SaveBackup
         // CreateFromDirectory throws when the file already exists.
         var file = Path.Combine(Dir, $"{tag}_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{reason}.zip");
         ZipFile.CreateFromDirectory(p.Folder, file, CompressionLevel.Optimal, includeBaseDirectory: false);
-        // Keep the newest few of *this* profile's backups only.
-        foreach (var old in new DirectoryInfo(Dir).GetFiles(tag + "_*.zip")
+        // Keep the newest few of *this* profile's backups only: the date after the tag keeps out a
+        // profile whose name is this one's followed by "_" and more.
+        foreach (var old in new DirectoryInfo(Dir).GetFiles(tag + "_????-??-??_??-??-??_*.zip")
                      .OrderByDescending(f => f.CreationTimeUtc).Skip(Keep))
         {
             // Deleting old backups is best effort; a locked file is just kept.

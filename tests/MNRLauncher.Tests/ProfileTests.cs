@@ -29,10 +29,15 @@ public class ProfileTests : RootTest
         Assert.Equal("Renamed", active.Name);
         Assert.Equal(active.Folder, GameRunner.Environment(s, [])["MNR_SAVEDATA_DIR"]);
 
-        // Backups keep the newest ten of this profile.
+        // Backups keep the newest ten of this profile, and leave a profile whose name starts alike.
+        Profiles.Create("Renamed_old", active);
+        var alike = Profiles.List(s).First(p => p.Name == "Renamed_old");
+        Assert.NotNull(SaveBackup.Make(alike, "test"));
         for (int i = 0; i < 12; i++) Assert.NotNull(SaveBackup.Make(active, "test" + i));
-        var zips = Directory.GetFiles(SaveBackup.Dir, "Renamed_*.zip");
+        var zips = Directory.GetFiles(SaveBackup.Dir, "Renamed_????-*.zip");
         Assert.Equal(10, zips.Length);
+        Assert.Single(Directory.GetFiles(SaveBackup.Dir, "Renamed_old_*.zip"));
+        Profiles.Delete(alike, s);
         using (var zip = ZipFile.OpenRead(zips[0])) Assert.Contains(zip.Entries, e => e.FullName.EndsWith("SAVE.DAT"));
 
         Profiles.Delete(active, s);
