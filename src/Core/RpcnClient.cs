@@ -246,7 +246,7 @@ public sealed class RpcnClient : IDisposable
             var inner = Protobuf.Fields(m, 0, m.Length);
             return inner.TryGetValue(1, out var v) ? (uint)Protobuf.Varint(v) : 0;
         }
-        string subject = outer.TryGetValue(1, out var s) ? Encoding.UTF8.GetString(s) : "";
+        string subject = outer.TryGetValue(6, out var s) ? Encoding.UTF8.GetString(s) : "";
         uint mainType = outer.TryGetValue(5, out var mt) ? (uint)Protobuf.Varint(mt) : 0;
         byte[] data = outer.TryGetValue(8, out var dt) ? dt : Array.Empty<byte>();
         return subject.Length == 0 ? null : $"msg {from} {subject} {Sub(3)} {Sub(4)} {mainType} {Hex(data)}";

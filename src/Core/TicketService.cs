@@ -168,7 +168,8 @@ public sealed class TicketService : IDisposable
             try
             {
                 var c = RpcnClient.Connect(string.IsNullOrWhiteSpace(server) ? "np.rpcs3.net:31313" : server, 15000);
-                c.Login(npId, npPassword, token);
+                // A refused sign-in closes its connection before the failure is passed on.
+                try { c.Login(npId, npPassword, token); } catch { c.Dispose(); throw; }
                 // The handler is attached before StartReader so that no notification comes in
                 // while nothing is listening.
                 c.Notification += (cmd, data) =>
@@ -272,7 +273,7 @@ public sealed class TicketService : IDisposable
     public byte[] Fetch(string service, byte[] cookie)
     {
         try { return Session().RequestTicket(service, cookie); }
-        catch (IOException) when (session is not { Alive: true })
+        catch (IOException) when (session is { Alive: false })
         {
             lock (sessionLock)
             {
@@ -292,5 +293,6 @@ public sealed class TicketService : IDisposable
         stop.Cancel();
         // Stopping the listener makes the pending AcceptTcpClientAsync throw, and that ends Loop.
         try { listener.Stop(); } catch { }
+        EndSession();
     }
 }

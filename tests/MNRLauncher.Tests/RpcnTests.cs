@@ -94,9 +94,19 @@ public class RpcnTests : RootTest, IDisposable
         helper.EndSession();
         Assert.Equal((200, "friend pal 1 - - - - -\n"), Get(helper, "/rpcn/friends"));
 
-        // A sign-in RPCN refuses reaches the game as the reason; for five seconds none is dialled again.
+        // A message received, its fields as SendMessage writes them, reaches the game with its subject.
+        static byte[] F(int n, string v) => [(byte)(n << 3 | 2), (byte)v.Length, .. Encoding.UTF8.GetBytes(v)];
+        byte[] m = [.. F(1, "NPWR00001_00"), 0x1A, 2, 8, 1, 0x22, 2, 8, 2, 0x28, 3, .. F(6, "race?"), .. F(7, "now"), .. F(8, "\x01")];
+        Assert.Equal("msg pal race? 1 2 3 01", RpcnClient.MessageLine([.. "pal\0"u8, .. BitConverter.GetBytes(m.Length), .. m]));
+
+        // A sign-in RPCN refuses reaches the game as the reason, and its connection is closed; for
+        // five seconds none is dialled again.
+        int Open() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+            .Count(t => t.RemoteEndPoint.Port == server.Port && t.State == System.Net.NetworkInformation.TcpState.Established);
+        int before = Open();
         using var refused = new TicketService(() => (Host, "pal", Pw.Value, "stale"));
         Assert.Equal((503, "RPCN refused the sign-in: LoginInvalidToken."), Get(refused, "/ticket?service=x&cookie="));
+        Assert.Equal(before, Open());
         Assert.Equal((503, "RPCN sign-in failed a moment ago."), Get(refused, "/rpcn/friends"));
     }
 }
