@@ -17,7 +17,7 @@ public partial class ControlsPage : UserControl, IRefresh
 
     private readonly Dictionary<uint, JOYINFOEX> baseline = new();
     private Row? listening;          // which control is waiting for input
-    private DateTime listenStart;
+    private DateTime listenStart, moveStart;
     private (uint dev, int axis, uint min, uint max)? moving;
 
     public ControlsPage()
@@ -257,10 +257,10 @@ public partial class ControlsPage : UserControl, IRefresh
                     // rest value stays fixed at the reading taken when the axis first jumped.
                     uint lo = m.Value.min, hi = Math.Abs((long)v1 - m.Value.min) > Math.Abs(m.Value.max - (long)m.Value.min) ? v1 : m.Value.max;
                     moving = (d.Id, a, lo, hi);
-                    // The capture ends once the axis is back within 6000 of rest, or after 6
-                    // seconds from the start of listening, so an axis left held still binds with
-                    // the furthest point seen.
-                    if ((long)Math.Abs((long)v1 - (long)lo) < 6000 || (DateTime.Now - listenStart).TotalSeconds > 6)
+                    // The capture ends once the axis is back within 6000 of rest, or 6 seconds
+                    // after it first jumped, so an axis left held still binds with the furthest
+                    // point seen.
+                    if ((long)Math.Abs((long)v1 - (long)lo) < 6000 || (DateTime.Now - moveStart).TotalSeconds > 6)
                     {
                         FinishAxis(d, a, lo, hi);
                         return;
@@ -269,6 +269,7 @@ public partial class ControlsPage : UserControl, IRefresh
                 else if (moving is null && Math.Abs((long)v1 - v0) > 20000)
                 {
                     moving = (d.Id, a, v0, v1);
+                    moveStart = DateTime.Now;
                 }
             }
         }
@@ -297,9 +298,10 @@ public partial class ControlsPage : UserControl, IRefresh
 
     private void Add(Binding b)
     {
-        // A new device binding replaces every device binding of the same control id, while
-        // keyboard bindings stay.
-        binds.RemoveAll(x => !x.IsKey && x.Control == b.Control);
+        // A new device binding replaces every device binding of the same control id, split halves
+        // ("-" and "+") included, while keyboard bindings stay.
+        binds.RemoveAll(x => !x.IsKey && (x.Control == b.Control
+                        || x.Control.StartsWith(b.Control + "-") || x.Control.StartsWith(b.Control + "+")));
         binds.Add(b);
         ControlMap.Save(binds);
         StopListening(null);

@@ -103,7 +103,9 @@ public partial class UpdatePage : UserControl, IRefresh
     private async void Check_Click(object sender, RoutedEventArgs e)
     {
         // A changed folder restarts the launcher, so nothing else here should run.
-        if (FolderChanged()) return; // restarting; SaveAccount runs there again
+        // A folder that can't be resolved or created is reported and nothing else runs.
+        try { if (FolderChanged()) return; } // restarting; SaveAccount runs there again
+        catch (Exception ex) { Status.Text = "That install folder can't be used: " + ex.Message; return; }
         var account = SaveAccount();
         if (account == null) return;
         Busy(true);
