@@ -105,7 +105,7 @@ public static class Accounts
     {
         Migrate(s);
         host = string.IsNullOrWhiteSpace(host) ? "np.rpcs3.net:31313" : host.Trim();
-        var a = s.Accounts.FirstOrDefault(x => string.Equals(x.RpcnUser, user, StringComparison.OrdinalIgnoreCase)
+        var a = s.Accounts.FirstOrDefault(x => string.Equals(x.RpcnUser, user.Trim(), StringComparison.OrdinalIgnoreCase)
                                             && string.Equals(x.RpcnHost, host, StringComparison.OrdinalIgnoreCase));
         if (a == null) { a = new Account { RpcnUser = user.Trim(), RpcnHost = host }; s.Accounts.Add(a); }
         // An empty password keeps the one already saved.

@@ -174,8 +174,9 @@ namespace MNRLauncher.Core
             => "http://" + (s.ServerAddress.Trim().Length > 0 ? s.ServerAddress.Trim() : RevivalAddress) + ":"
                + (s.ServerPort > 0 ? s.ServerPort : 10050);
 
-        /// <summary>On Revival the server holds it, or nothing does.</summary>
-        public static bool OnRevival(Settings s) => s.ServerAddress.Trim() == RevivalAddress;
+        /// <summary>On Revival the server holds it, or nothing does. A blank address means
+        /// Revival, as in <see cref="ServerBase"/>.</summary>
+        public static bool OnRevival(Settings s) => s.ServerAddress.Trim() is "" or RevivalAddress;
 
         /// <summary>Whether this server can fetch a creation it doesn't hold.</summary>
         public static async System.Threading.Tasks.Task<bool> CanImport(string server)

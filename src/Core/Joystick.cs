@@ -94,7 +94,8 @@ public static class Joystick
             {
                 // Any registry failure on one hive just moves on to the next; an empty name counts
                 // as absent.
-                if (hive.OpenSubKey(path)?.GetValue("OEMName") is string { Length: > 0 } name) return name;
+                using var key = hive.OpenSubKey(path);
+                if (key?.GetValue("OEMName") is string { Length: > 0 } name) return name;
             }
             catch (Exception) { }
         }

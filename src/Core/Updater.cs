@@ -186,8 +186,7 @@ public static class Updater
     private static string Sha256Of(string file)
     {
         using var fs = File.OpenRead(file);
-        // Lowercase hex, matching how manifest hashes are compared with plain string equality
-        // elsewhere.
+        // Lowercase hex; manifest hashes are compared with it ignoring case.
         return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
@@ -205,8 +204,8 @@ public static class Updater
             hash = Sha256Of(path);
             cache.Entries[key] = hash;
         }
-        // Exact, case-sensitive comparison: a manifest hash in uppercase would never match.
-        return hash == e.Sha256;
+        // Case is ignored, so a manifest hash in uppercase matches too.
+        return string.Equals(hash, e.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string InstalledFile(string root) => Path.Combine(root, "launcher", "data", "installed_release.txt");
@@ -241,7 +240,7 @@ public static class Updater
         // A manifest without a launcher hash never asks for a self-update.
         if (m.Launcher == null || m.Launcher.Sha256.Length == 0) return false;
         string? me = Environment.ProcessPath;
-        // Unlike pack checks, this comparison ignores case.
+        // Like the pack checks, this comparison ignores case.
         return !string.Equals(Sha256Of(me!), m.Launcher.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -313,7 +312,7 @@ public static class Updater
             // Progress is pinned to the pack's declared size even if the bytes received differed.
             progress(start + p.Size, total, $"Checking {p.Name}...");
             // An empty manifest hash skips verification of the archive.
-            if (p.Sha256.Length > 0 && Sha256Of(zip) != p.Sha256)
+            if (p.Sha256.Length > 0 && !string.Equals(Sha256Of(zip), p.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(zip);
                 throw new IOException($"{p.Asset} arrived damaged (checksum mismatch); try again.");
@@ -360,7 +359,7 @@ public static class Updater
                            got => progress(start + got, total, $"Downloading the new launcher ({got / 1e6:0} / {l.Size / 1e6:0} MB)"), ct);
             // Unlike packs, the launcher is always verified, and an empty hash would fail this
             // check.
-            if (Sha256Of(fresh) != l.Sha256) { File.Delete(fresh); throw new IOException("The new launcher arrived damaged; try again."); }
+            if (!string.Equals(Sha256Of(fresh), l.Sha256, StringComparison.OrdinalIgnoreCase)) { File.Delete(fresh); throw new IOException("The new launcher arrived damaged; try again."); }
             string old = self + ".old";                   // a Windows-locked file can be renamed; the next run cleans it up
             if (File.Exists(old)) File.Delete(old);
             // The running executable is moved aside before the new one takes its name; the swap

@@ -146,7 +146,7 @@ namespace MNRLauncher.Pages
             NewPassword.Password = "";
             NewToken.Text = "";
             AddStatus.Text = $"Saved {account.DisplayName}."
-                + (first ? " It's the account in use." : " Select it and press “Use this account” to switch.");
+                + (first && !GameRunner.IsRunning ? " It's the account in use." : " Select it and press “Use this account” to switch.");
             Refresh();
             // Refresh keeps the old selection, so the new account is selected explicitly by Id
             // afterwards.

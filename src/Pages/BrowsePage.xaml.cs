@@ -32,7 +32,7 @@ public partial class BrowsePage : UserControl, IRefresh
         Columns = Math.Max(1, (int)((e.NewSize.Width - 20) / 200));
 
     private RevivalApi api = new(MainWindow.Settings);
-    private int page = 1, total;
+    private int page = 1, total, loads;
     private const int PerPage = 24;
     private bool loaded;
 
@@ -59,6 +59,8 @@ public partial class BrowsePage : UserControl, IRefresh
 
     private async Task Load()
     {
+        // Each load is numbered; one overtaken by a later load leaves the page to it.
+        int mine = ++loads;
         Message.Text = "Loading…";
         // Clearing the list also clears the selection, which hides the detail card through
         // List_SelectionChanged.
@@ -83,6 +85,7 @@ public partial class BrowsePage : UserControl, IRefresh
             {
                 result = await api.Search(q, Type, newest: SortBox.SelectedIndex != 1, page, PerPage);
             }
+            if (mine != loads) return;
             total = result.Total;
             // Rebuilt from this page's results before ItemsSource is set, because each Row's
             // InstalledTag looks it up when its tile binds. If a lookup throws, that creation
@@ -109,6 +112,7 @@ public partial class BrowsePage : UserControl, IRefresh
         }
         catch (Exception ex)
         {
+            if (mine != loads) return;
             Message.Text = "Couldn't reach the server:\n" + ex.Message;
         }
     }

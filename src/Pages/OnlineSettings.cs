@@ -68,6 +68,9 @@ public class OnlineSettings : SettingsSection
             // 6 seconds keeps a dead server from leaving "Checking…" shown for long.
             using var h = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
             using var r = await h.GetAsync($"http://{addr}:{port}/mnrpc/caps");
+            // A check overtaken by a later pick leaves the status to that one.
+            if (addr != MainWindow.Settings.ServerAddress.Trim()) return;
+            r.EnsureSuccessStatusCode();   // an error status is no answer from the server
             // Any successful reply counts as online; the body prefix only decides the longer
             // message.
             bool ours = r.IsSuccessStatusCode
@@ -77,6 +80,7 @@ public class OnlineSettings : SettingsSection
         }
         catch (Exception)
         {
+            if (addr != MainWindow.Settings.ServerAddress.Trim()) return;
             status.Text = "Can't reach the server right now";
             status.Foreground = (Brush)status.FindResource("Warn");
         }
