@@ -70,15 +70,18 @@ public partial class ControlsPage : UserControl, IRefresh
         WheelSaved.Text = "";
     }
 
+    /// <summary>A device binding of the control <paramref name="id"/>, including its split halves,
+    /// stored as the id followed by "-" or "+".</summary>
+    private static bool DeviceBindingOf(Binding b, string id) =>
+        !b.IsKey && (b.Control == id || b.Control.StartsWith(id + "-") || b.Control.StartsWith(id + "+"));
+
     /// <summary>One line per game control.</summary>
     private void ShowRows()
     {
         Rows.ItemsSource = ControlMap.Controls.Select(d =>
         {
-            // A control's bindings include split halves stored as the id followed by "-" or "+",
-            // so both halves show on one row.
-            List<Binding> mine = binds.Where(b => !b.IsKey && (b.Control == d.Id
-                                || b.Control.StartsWith(d.Id + "-") || b.Control.StartsWith(d.Id + "+"))).ToList();
+            // Both split halves of a control show on its one row.
+            List<Binding> mine = binds.Where(b => DeviceBindingOf(b, d.Id)).ToList();
             return new Row
             {
                 Def = d,
@@ -300,8 +303,7 @@ public partial class ControlsPage : UserControl, IRefresh
     {
         // A new device binding replaces every device binding of the same control id, split halves
         // ("-" and "+") included, while keyboard bindings stay.
-        binds.RemoveAll(x => !x.IsKey && (x.Control == b.Control
-                        || x.Control.StartsWith(b.Control + "-") || x.Control.StartsWith(b.Control + "+")));
+        binds.RemoveAll(x => DeviceBindingOf(x, b.Control));
         binds.Add(b);
         ControlMap.Save(binds);
         StopListening(null);
@@ -325,8 +327,7 @@ public partial class ControlsPage : UserControl, IRefresh
     {
         if ((sender as Button)?.Tag is not Row row) return;
         if (row.Key) binds.RemoveAll(x => x.IsKey && x.Control == row.Def.Id);
-        else binds.RemoveAll(x => !x.IsKey && (x.Control == row.Def.Id
-                            || x.Control.StartsWith(row.Def.Id + "-") || x.Control.StartsWith(row.Def.Id + "+")));
+        else binds.RemoveAll(x => DeviceBindingOf(x, row.Def.Id));
         ControlMap.Save(binds);
         ShowRows();
     }
