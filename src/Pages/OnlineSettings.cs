@@ -73,8 +73,7 @@ public class OnlineSettings : SettingsSection
             r.EnsureSuccessStatusCode();   // an error status is no answer from the server
             // Any successful reply counts as online; the body prefix only decides the longer
             // message.
-            bool ours = r.IsSuccessStatusCode
-                && (await r.Content.ReadAsStringAsync()).StartsWith("mnrpc adopt");
+            bool ours = (await r.Content.ReadAsStringAsync()).StartsWith("mnrpc adopt");
             status.Text = ours ? "Online · characters and karts you wear are shared automatically" : "Online";
             status.Foreground = (Brush)status.FindResource("Good");
         }
