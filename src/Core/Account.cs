@@ -13,7 +13,7 @@ public class Account
     public string RpcnUser { get; set; } = "";
     public string RpcnPasswordProtected { get; set; } = ""; // DPAPI-bound, like every secret here
     public string RpcnToken { get; set; } = "";
-    public string RpcnHost { get; set; } = "np.rpcs3.net:31313";
+    public string RpcnHost { get; set; } = RpcnClient.DefaultHost;
     /// <summary>
     /// This is left empty when it equals RpcnUser, and readers then fall back to RpcnUser.
     /// </summary>
@@ -37,7 +37,7 @@ public class Account
             // save folder.
             parts.Add(SaveProfile == null ? "keeps the current saves" : SaveProfile.Length == 0 ? "default saves" : "saves: " + SaveProfile);
             // The host is only shown when it differs from the default server.
-            if (!string.IsNullOrEmpty(RpcnHost) && RpcnHost != "np.rpcs3.net:31313")
+            if (!string.IsNullOrEmpty(RpcnHost) && RpcnHost != RpcnClient.DefaultHost)
                 parts.Add(RpcnHost);
             return string.Join("  ·  ", parts);
         }

@@ -63,7 +63,7 @@ public static class Accounts
         s.RpcnUser = a.RpcnUser;
         s.RpcnPasswordProtected = a.RpcnPasswordProtected;
         s.RpcnToken = a.RpcnToken;
-        s.RpcnHost = string.IsNullOrWhiteSpace(a.RpcnHost) ? "np.rpcs3.net:31313" : a.RpcnHost;
+        s.RpcnHost = string.IsNullOrWhiteSpace(a.RpcnHost) ? RpcnClient.DefaultHost : a.RpcnHost;
         s.PlayerName = a.PlayerName.Length > 0 ? a.PlayerName : a.RpcnUser;
         // A profile whose folder is gone does not replace the active profile.
         if (a.SaveProfile != null && (a.SaveProfile.Length == 0 || Directory.Exists(Path.Combine(Profiles.Dir, a.SaveProfile))))
@@ -93,7 +93,7 @@ public static class Accounts
         a.RpcnUser = s.RpcnUser.Trim();
         a.RpcnPasswordProtected = s.RpcnPasswordProtected;
         a.RpcnToken = s.RpcnToken.Trim();
-        a.RpcnHost = string.IsNullOrWhiteSpace(s.RpcnHost) ? "np.rpcs3.net:31313" : s.RpcnHost.Trim();
+        a.RpcnHost = string.IsNullOrWhiteSpace(s.RpcnHost) ? RpcnClient.DefaultHost : s.RpcnHost.Trim();
         // A player name equal to the user name is stored as empty, so it keeps following the user
         // name.
         a.PlayerName = s.PlayerName.Trim() == a.RpcnUser ? "" : s.PlayerName.Trim();
@@ -104,7 +104,7 @@ public static class Accounts
     public static Account AddOrUpdate(Settings s, string user, string derivedPassword, string token, string host)
     {
         Migrate(s);
-        host = string.IsNullOrWhiteSpace(host) ? "np.rpcs3.net:31313" : host.Trim();
+        host = string.IsNullOrWhiteSpace(host) ? RpcnClient.DefaultHost : host.Trim();
         var a = s.Accounts.FirstOrDefault(x => string.Equals(x.RpcnUser, user.Trim(), StringComparison.OrdinalIgnoreCase)
                                             && string.Equals(x.RpcnHost, host, StringComparison.OrdinalIgnoreCase));
         if (a == null) { a = new Account { RpcnUser = user.Trim(), RpcnHost = host }; s.Accounts.Add(a); }
@@ -159,7 +159,7 @@ public static class Accounts
         // A host that is empty, starts with "Official", or has no dot falls back to the default
         // server.
         if (host.Length == 0 || host.StartsWith("Official", StringComparison.OrdinalIgnoreCase) || !host.Contains('.'))
-            host = "np.rpcs3.net:31313";
+            host = RpcnClient.DefaultHost;
         return (Field("NPID"), Field("Password"), Field("Token"), host);
     }
 

@@ -61,7 +61,7 @@ public static class CreationSync
         // untouched.
         try { using (await Quick.GetAsync(server + "/player_creations/1.xml")) { } }
         catch (Exception) { return notes; }
-        var key = Key(s.ServerAddress.Length > 0 ? s.ServerAddress : "203.0.113.10");
+        var key = Key(s.ServerAddress.Length > 0 ? s.ServerAddress : CreationDownload.RevivalAddress);
 
         // 1) switched from one server to another: file my files under the server
         //    they came from, bring back what I had on this one

@@ -167,20 +167,20 @@ public sealed class TicketService : IDisposable
 
             try
             {
-                var c = RpcnClient.Connect(string.IsNullOrWhiteSpace(server) ? "np.rpcs3.net:31313" : server, 15000);
+                var c = RpcnClient.Connect(string.IsNullOrWhiteSpace(server) ? RpcnClient.DefaultHost : server, 15000);
                 // A refused sign-in closes its connection before the failure is passed on.
                 try { c.Login(npId, npPassword, token); } catch { c.Dispose(); throw; }
                 // The handler is attached before StartReader so that no notification comes in
                 // while nothing is listening.
                 c.Notification += (cmd, data) =>
                 {
-                    if (cmd == 12) // a room member's signalling address
+                    if (cmd == RpcnClient.NotificationSignalingHelper) // a room member's signalling address
                     {
                         var h = RpcnClient.ParseSignalingHelper(data);
                         if (h is { } hh) events.Enqueue($"helper {hh.HelperId} {hh.Addr.MapToIPv4()} {hh.Port}");
                         return;
                     }
-                    var line = cmd == 10 ? RpcnClient.MessageLine(data) : c.ApplyFriendNotification(cmd, data);
+                    var line = cmd == RpcnClient.NotificationMessageReceived ? RpcnClient.MessageLine(data) : c.ApplyFriendNotification(cmd, data);
                     if (line != null) friendEvents.Enqueue(line);
                 };
                 c.StartReader();

@@ -45,7 +45,7 @@ namespace MNRLauncher.Pages
             // survives a refresh.
             if (string.IsNullOrWhiteSpace(NewHost.Text))
             {
-                NewHost.Text = "np.rpcs3.net:31313";
+                NewHost.Text = RpcnClient.DefaultHost;
             }
 
             ShowSelected();
@@ -194,7 +194,7 @@ namespace MNRLauncher.Pages
                 string password = await System.Threading.Tasks.Task.Run(() =>
                 {
                     string p = RpcnClient.DerivePassword(typed);
-                    using var client = RpcnClient.Connect(host.Length > 0 ? host : "np.rpcs3.net:31313", 15000);
+                    using var client = RpcnClient.Connect(host.Length > 0 ? host : RpcnClient.DefaultHost, 15000);
                     client.CreateAccount(user, p, email);
                     return p;
                 });
@@ -233,7 +233,7 @@ namespace MNRLauncher.Pages
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     using var client = RpcnClient.Connect(
-                        string.IsNullOrWhiteSpace(account.RpcnHost) ? "np.rpcs3.net:31313" : account.RpcnHost, 15000);
+                        string.IsNullOrWhiteSpace(account.RpcnHost) ? RpcnClient.DefaultHost : account.RpcnHost, 15000);
                     // Uses the stored derived password. The account must already exist on the
                     // server for the resend to work.
                     client.ResendToken(account.RpcnUser, Accounts.Password(account));
@@ -304,7 +304,7 @@ namespace MNRLauncher.Pages
                         throw new System.IO.IOException("This account has no password saved: add it again with the password.");
                     }
                     using var client = RpcnClient.Connect(
-                        string.IsNullOrWhiteSpace(account.RpcnHost) ? "np.rpcs3.net:31313" : account.RpcnHost, 15000);
+                        string.IsNullOrWhiteSpace(account.RpcnHost) ? RpcnClient.DefaultHost : account.RpcnHost, 15000);
                     client.Login(account.RpcnUser, password, account.RpcnToken);
                     // A ticket request for this title ID proves that the sign-in works for the
                     // game itself, not just for the server.
