@@ -240,16 +240,16 @@ public sealed class RpcnClient : IDisposable
         if (p + 4 > d.Length) return null;
         uint len = BitConverter.ToUInt32(d, p); p += 4;
         var outer = Protobuf.Fields(d, p, (int)Math.Min(len, (uint)(d.Length - p)));
-        uint Sub(int f1)
+        uint Sub(int field)
         {
-            if (!outer.TryGetValue(f1, out var m)) return 0;
+            if (!outer.TryGetValue(field, out var m)) return 0;
             var inner = Protobuf.Fields(m, 0, m.Length);
             return inner.TryGetValue(1, out var v) ? (uint)Protobuf.Varint(v) : 0;
         }
         string subject = outer.TryGetValue(6, out var s) ? Encoding.UTF8.GetString(s) : "";
-        uint mainType = outer.TryGetValue(5, out var mt) ? (uint)Protobuf.Varint(mt) : 0;
+        uint features = outer.TryGetValue(5, out var ft) ? (uint)Protobuf.Varint(ft) : 0;
         byte[] data = outer.TryGetValue(8, out var dt) ? dt : Array.Empty<byte>();
-        return subject.Length == 0 ? null : $"msg {from} {subject} {Sub(3)} {Sub(4)} {mainType} {Hex(data)}";
+        return subject.Length == 0 ? null : $"msg {from} {subject} {Sub(3)} {Sub(4)} {features} {Hex(data)}";
     }
 
     /// <summary>0 = the server logged it in; otherwise an RPCN error code
@@ -286,7 +286,7 @@ public sealed class RpcnClient : IDisposable
         var msg = new List<byte>();
         Protobuf.Bytes(msg, 1, Encoding.UTF8.GetBytes(comId));
         var menu = new List<byte>(); Protobuf.Varint(menu, 1, mainType); Protobuf.Message(msg, 3, menu.ToArray());
-        var sub2 = new List<byte>(); Protobuf.Varint(sub2, 1, subType); Protobuf.Message(msg, 4, sub2.ToArray());
+        var sub = new List<byte>(); Protobuf.Varint(sub, 1, subType); Protobuf.Message(msg, 4, sub.ToArray());
         Protobuf.Varint(msg, 5, features);
         Protobuf.Bytes(msg, 6, Encoding.UTF8.GetBytes(subject));
         Protobuf.Bytes(msg, 7, Encoding.UTF8.GetBytes(bodyText));
