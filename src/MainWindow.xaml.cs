@@ -159,7 +159,6 @@ public partial class MainWindow : FluentWindow
 
     private struct ShotState
     {
-        public MainWindow window;
         public string folder;
         public int n;
     }
@@ -168,16 +167,16 @@ public partial class MainWindow : FluentWindow
     /// The empty action only matters for its priority: Invoke returns once the queue has drained
     /// down to idle work.
     /// </summary>
-    private void PumpDispatcher(ref ShotState a) =>
+    private void PumpDispatcher() =>
         Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
-    private void Capture(string name, ref ShotState a)
+    private void Capture(string name, ref ShotState shots)
     {
         // Pumping at ApplicationIdle lets all pending layout and render work run before the size
         // is read.
-        PumpDispatcher(ref a);      // let the dispatcher draw before measuring
+        PumpDispatcher();      // let the dispatcher draw before measuring
         UpdateLayout();
-        PumpDispatcher(ref a);      // and measure after that draw
+        PumpDispatcher();      // and measure after that draw
         var content = (FrameworkElement)Content;
         // ActualWidth and ActualHeight are cut to whole pixels; at 96 DPI one unit is one pixel,
         // so a 1280.6 wide page gives a 1280 pixel image.
@@ -189,7 +188,7 @@ public partial class MainWindow : FluentWindow
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
         // The counter rises per capture, so files sort in page order as 00_Play.png,
         // 01_Creations_0.png and on.
-        using var fs = File.Create(Path.Combine(a.folder, $"{a.n++:00}_{name}.png"));
+        using var fs = File.Create(Path.Combine(shots.folder, $"{shots.n++:00}_{name}.png"));
         enc.Save(fs);
     }
 
@@ -197,23 +196,23 @@ public partial class MainWindow : FluentWindow
     /// Sleeping 50 ms between pumps keeps the loop from spinning while still letting the dispatcher
     /// draw.
     /// </summary>
-    private void Wait(int ms, ref ShotState a)   // pump the dispatcher for at least ms
+    private void Wait(int ms)   // pump the dispatcher for at least ms
     {
         var stop = DateTime.Now.AddMilliseconds(ms);
-        while (DateTime.Now < stop) { PumpDispatcher(ref a); System.Threading.Thread.Sleep(50); }
+        while (DateTime.Now < stop) { PumpDispatcher(); Thread.Sleep(50); }
     }
 
     public void SaveShots(string folder)
     {
-        var a = new ShotState { window = this, folder = folder };
-        Directory.CreateDirectory(a.folder);
+        var shots = new ShotState { folder = folder };
+        Directory.CreateDirectory(shots.folder);
         // Record the themes, some resource values and the sources of the merged dictionaries.
-        File.WriteAllText(Path.Combine(a.folder, "theme.txt"),
+        File.WriteAllText(Path.Combine(shots.folder, "theme.txt"),
             $"app theme {ApplicationThemeManager.GetAppTheme()}, system {ApplicationThemeManager.GetSystemTheme()}\n" +
             $"window bg {Background}, Bg {TryFindResource("Bg")}, ApplicationBackgroundBrush {TryFindResource("ApplicationBackgroundBrush")}, TextFillColorPrimaryBrush {TryFindResource("TextFillColorPrimaryBrush")}\n" +
             string.Join("\n", Application.Current.Resources.MergedDictionaries.Select(d =>
                 d.GetType().Name + " " + d.Source + " / " + string.Join(", ", d.MergedDictionaries.Select(x => x.Source)))));
-        a.n = 0;
+        shots.n = 0;
         foreach (var pair in pages)
         {
             pair.Key.IsChecked = true;
@@ -228,15 +227,15 @@ public partial class MainWindow : FluentWindow
                     {
                         // Waits up to 100 tries of 100 ms, about ten seconds, for the online list
                         // to fill; if it stays empty, selecting index 0 leaves nothing selected.
-                        for (int t = 0; t < 100 && b.List.Items.Count == 0; t++) Wait(100, ref a);
+                        for (int t = 0; t < 100 && b.List.Items.Count == 0; t++) Wait(100);
                         b.List.SelectedIndex = 0;
                         // Gives the selected creation's details time to load before the capture.
-                        Wait(3000, ref a);
+                        Wait(3000);
                     }
-                    Capture($"{pair.Key.Content}_{i}", ref a);
+                    Capture($"{pair.Key.Content}_{i}", ref shots);
                 }
             }
-            else Capture($"{pair.Key.Content}", ref a);
+            else Capture($"{pair.Key.Content}", ref shots);
         }
     }
 
