@@ -91,9 +91,7 @@ public static class CreationSync
         }
 
         // 2) every published creation is checked with the server.
-        var importCheck = !CreationDownload.OnRevival(s);
-        if (importCheck) importCheck = await CreationDownload.CanImport(server);
-        var canImport = importCheck;
+        var canImport = !CreationDownload.OnRevival(s) && await CreationDownload.CanImport(server);
         foreach (var top in Published)
         foreach (var cmdPath in Directory.Exists(Path.Combine(DataDir, top))
                      ? Directory.GetFiles(Path.Combine(DataDir, top), "*.CMD", SearchOption.AllDirectories)

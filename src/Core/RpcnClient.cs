@@ -258,13 +258,13 @@ public sealed class RpcnClient : IDisposable
     /// connection.</summary>
     public byte AddFriend(string npid)
     {
-        byte[] r = Request(Command.AddFriend, (Encoding.UTF8.GetBytes(npid)).Append((byte)0).ToArray());
+        byte[] r = Request(Command.AddFriend, Encoding.UTF8.GetBytes(npid).Append((byte)0).ToArray());
         return r.Length == 0 ? (byte)1 : r[0];
     }
 
     public byte RemoveFriend(string npid)
     {
-        byte[] r = Request(Command.RemoveFriend, (Encoding.UTF8.GetBytes(npid)).Append((byte)0).ToArray());
+        byte[] r = Request(Command.RemoveFriend, Encoding.UTF8.GetBytes(npid).Append((byte)0).ToArray());
         return r.Length == 0 ? (byte)1 : r[0];
     }
 
@@ -390,7 +390,7 @@ public sealed class RpcnClient : IDisposable
     /// </summary>
     public (IPAddress Addr, int Port)? RequestSignalingInfos(string npid)
     {
-        var p = (Encoding.UTF8.GetBytes(npid)).Append((byte)0).ToList();
+        var p = Encoding.UTF8.GetBytes(npid).Append((byte)0).ToList();
         byte[] r = Request(Command.RequestSignalingInfos, p.ToArray());
         if (r.Length < 5 || r[0] != 0) return null;
         return ParseSignalingAddr(Protobuf.Fields(r, 5, (int)BitConverter.ToUInt32(r, 1)));

@@ -176,8 +176,7 @@ public sealed class TicketService : IDisposable
                 {
                     if (cmd == RpcnClient.NotificationSignalingHelper) // a room member's signalling address
                     {
-                        var h = RpcnClient.ParseSignalingHelper(data);
-                        if (h is { } hh) events.Enqueue($"helper {hh.HelperId} {hh.Addr.MapToIPv4()} {hh.Port}");
+                        if (RpcnClient.ParseSignalingHelper(data) is { } h) events.Enqueue($"helper {h.HelperId} {h.Addr.MapToIPv4()} {h.Port}");
                         return;
                     }
                     var line = cmd == RpcnClient.NotificationMessageReceived ? RpcnClient.MessageLine(data) : c.ApplyFriendNotification(cmd, data);

@@ -253,17 +253,17 @@ public partial class ControlsPage : UserControl, IRefresh
             for (int a = 0; a < Math.Max(d.Axes, 2) && a < 6; a++)
             {
                 uint v0 = Joystick.Axis(was, a), v1 = Joystick.Axis(now, a);
-                if (moving is var m && m is not null && m.Value.dev == d.Id && m.Value.axis == a)
+                if (moving is { } m && m.dev == d.Id && m.axis == a)
                 {
                     // The far end only grows: v1 replaces max when it lies further from the rest
                     // value than the current max, so a return swing never shrinks the range. The
                     // rest value stays fixed at the reading taken when the axis first jumped.
-                    uint lo = m.Value.min, hi = Math.Abs((long)v1 - m.Value.min) > Math.Abs(m.Value.max - (long)m.Value.min) ? v1 : m.Value.max;
+                    uint lo = m.min, hi = Math.Abs((long)v1 - m.min) > Math.Abs(m.max - (long)m.min) ? v1 : m.max;
                     moving = (d.Id, a, lo, hi);
                     // The capture ends once the axis is back within 6000 of rest, or 6 seconds
                     // after it first jumped, so an axis left held still binds with the furthest
                     // point seen.
-                    if ((long)Math.Abs((long)v1 - (long)lo) < 6000 || (DateTime.Now - moveStart).TotalSeconds > 6)
+                    if (Math.Abs((long)v1 - lo) < 6000 || (DateTime.Now - moveStart).TotalSeconds > 6)
                     {
                         FinishAxis(d, a, lo, hi);
                         return;

@@ -19,7 +19,7 @@ public class TabsPage : UserControl, IRefresh
         foreach (var (title, _) in pages) tabs.Items.Add(new TabItem { Header = title });
         // SelectionChanged bubbles up from inner selectors such as lists on a page, so only
         // changes raised by this tab control count.
-        tabs.SelectionChanged += (s, e) => { if (ReferenceEquals(((System.Windows.RoutedEventArgs)e).Source, tabs)) Show(); };
+        tabs.SelectionChanged += (s, e) => { if (ReferenceEquals(e.Source, tabs)) Show(); };
         Content = tabs;
     }
 
