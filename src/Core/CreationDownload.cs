@@ -104,7 +104,7 @@ namespace MNRLauncher.Core
                && Crc64(data) == ((ulong)U32(cmd, 80) << 32 | U32(cmd, 84))
                && CmdCheck(cmd) == ((ulong)U32(cmd, 88) << 32 | U32(cmd, 92));
 
-        public static byte[] Rebuild(byte[] cmd, System.Collections.Generic.IReadOnlyDictionary<string, string> rec, uint state)
+        public static byte[] Rebuild(byte[] cmd, IReadOnlyDictionary<string, string> rec, uint state)
         {
             // Missing or unparsable fields become 0; parsing through long and casting keeps the
             // low 32 bits of values above the int range.
@@ -168,7 +168,7 @@ namespace MNRLauncher.Core
             return outp;
         }
 
-        static readonly System.Net.Http.HttpClient Http = new() { Timeout = System.TimeSpan.FromSeconds(30) };
+        static readonly HttpClient Http = new() { Timeout = System.TimeSpan.FromSeconds(30) };
 
         public static string ServerBase(Settings s)
             => "http://" + (s.ServerAddress.Trim().Length > 0 ? s.ServerAddress.Trim() : RevivalAddress) + ":"

@@ -175,7 +175,7 @@ public static class CreationInstaller
         BitmapSource s = new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         // Width and height are scaled separately, so a non-square picture is stretched to 128x128
         // rather than cropped.
-        if (s.PixelWidth != SmallSize || s.PixelHeight != SmallSize) s = new System.Windows.Media.Imaging.TransformedBitmap(s, new System.Windows.Media.ScaleTransform((double)SmallSize / s.PixelWidth, (double)SmallSize / s.PixelHeight));
+        if (s.PixelWidth != SmallSize || s.PixelHeight != SmallSize) s = new TransformedBitmap(s, new System.Windows.Media.ScaleTransform((double)SmallSize / s.PixelWidth, (double)SmallSize / s.PixelHeight));
         var enc = new PngBitmapEncoder(); enc.Frames.Add(BitmapFrame.Create(s));
         using var f = File.Create(to);
         enc.Save(f);

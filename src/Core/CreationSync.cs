@@ -11,7 +11,7 @@ namespace MNRLauncher.Core;
 /// </summary>
 public static class CreationSync
 {
-    private static readonly System.Net.Http.HttpClient Quick =
+    private static readonly HttpClient Quick =
         new() { Timeout = TimeSpan.FromSeconds(6) };
     /// <summary>
     /// Index 1 is DOWNLOAD; Prepare compares against Published[1] to tell downloads apart.

@@ -145,8 +145,7 @@ public partial class BrowsePage : UserControl, IRefresh
         /// whole picture inside a margin.
         /// </summary>
         public bool IsTrack => C.Type == "TRACK";
-        public System.Windows.Media.Stretch Fit =>
-            IsTrack ? System.Windows.Media.Stretch.UniformToFill : System.Windows.Media.Stretch.Uniform;
+        public Stretch Fit => IsTrack ? Stretch.UniformToFill : Stretch.Uniform;
         public Thickness PictureMargin => IsTrack ? new Thickness(0) : new Thickness(10, 8, 10, 4);
         public string Line2 => C.TypeName + " · by " + C.Creator;
 

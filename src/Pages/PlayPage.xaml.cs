@@ -41,7 +41,7 @@ public partial class PlayPage : UserControl, IRefresh
     {
         Settings s = MainWindow.Settings;
         var mods = ModManager.Scan(s).Where(m => m.Enabled).ToList();
-        var bits = new System.Collections.Generic.List<string>
+        var bits = new List<string>
         {
             "Version 1.11",
             s.FpsCap == 30 ? "30 fps (as on the console)" : $"{s.FpsCap} fps cap (experimental)"
