@@ -63,8 +63,8 @@ public static class CreationSync
         catch (Exception) { return notes; }
         var key = Key(s.ServerAddress.Length > 0 ? s.ServerAddress : CreationDownload.RevivalAddress);
 
-        // 1) switched from one server to another: file my files under the server
-        //    they came from, bring back what I had on this one
+        // Switched from one server to another: file my files under the server
+        // they came from, bring back what I had on this one.
         if (s.CreationsServer.Length > 0 && s.CreationsServer != key)
         {
             status?.Invoke("Switching your creations to this server…");
@@ -77,7 +77,7 @@ public static class CreationSync
         // files.
         if (s.CreationsServer != key) { s.CreationsServer = key; s.Save(); }
 
-        // 1b) a file an earlier version downloaded as an old registry row, by number
+        // A file an earlier version downloaded as an old registry row, by number.
         foreach (var (id, stem) in CreationInstaller.OldInstalls())
         {
             status?.Invoke("Reinstalling downloaded creations…");
@@ -90,7 +90,7 @@ public static class CreationSync
             catch (Exception) { /* try again next launch */ }
         }
 
-        // 2) every published creation is checked with the server.
+        // Every published creation is checked with the server.
         var canImport = !CreationDownload.OnRevival(s) && await CreationDownload.CanImport(server);
         foreach (var top in Published)
         foreach (var cmdPath in Directory.Exists(Path.Combine(DataDir, top))

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace MNRLauncher.Tests;
 
-/// <summary>Play (job 5): the launch, with the game stand-in in the game's place.</summary>
+/// <summary>Play: the launch, with the game stand-in in the game's place.</summary>
 public class PlayTests : RootTest
 {
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MNRLauncher.Tests;
 
-/// <summary>RPCN accounts (job 10) and the game's ticket helper (job 6), against the RPCN stand-in.</summary>
+/// <summary>RPCN accounts and the game's ticket helper, against the RPCN stand-in.</summary>
 public class RpcnTests : RootTest, IDisposable
 {
     // 200,000 rounds of a managed SHA-3: derived once for every account here.
