@@ -23,10 +23,10 @@ public class AudioSettings : SettingsSection
             IsSnapToTickEnabled = true, TickFrequency = 5,
         };
         var volText = new TextBlock { Width = 44, TextAlignment = System.Windows.TextAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Text = $"{vol.Value:0}%" };
-        void Reload() => volText.Text = $"{vol.Value:0}%";
+        void ShowVolume() => volText.Text = $"{vol.Value:0}%";
         vol.ValueChanged += (_, _) =>
         {
-            Reload();
+            ShowVolume();
             // Writes straight to PcSettings on each tick move rather than through Save, so it is
             // stored even while Loading.
             Core.PcSettings.Set("audio", "volume", ((int)vol.Value).ToString());
@@ -84,10 +84,10 @@ public class AudioSettings : SettingsSection
         };
         // Stored as a percentage; 150 shows as "1.5x".
         var boostText = new TextBlock { Width = 44, TextAlignment = System.Windows.TextAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Text = $"{boost.Value / 100.0:0.0}x" };
-        void ReloadBoost() => boostText.Text = $"{boost.Value / 100.0:0.0}x";
+        void ShowBoost() => boostText.Text = $"{boost.Value / 100.0:0.0}x";
         boost.ValueChanged += (_, _) =>
         {
-            ReloadBoost();
+            ShowBoost();
             Core.PcSettings.Set("voice", "mic_boost", ((int)boost.Value).ToString());
         };
         Card("Microphone boost", "How loud others hear you. 1.5x suits most microphones.", Row(boost, boostText));

@@ -48,7 +48,7 @@ public partial class ControlsPage : UserControl, IRefresh
             e.Handled = true;
             if (e.Key == Key.Escape) { StopListening("Cancelled."); return; }
             // Repeats from a held key are ignored so one press binds once.
-            if (listening.Key && !e.IsRepeat) BindKey(e);
+            if (listening.IsKey && !e.IsRepeat) BindKey(e);
         };
     }
 
@@ -95,7 +95,7 @@ public partial class ControlsPage : UserControl, IRefresh
             return new Row
             {
                 Def = new ControlDef(c.Id, c.Name, false, "Keyboard"),
-                Key = true,
+                IsKey = true,
                 Text = mine.Count == 0 ? "not bound" : string.Join(" / ", mine.Select(x => x.Describe(devices))),
             };
         }).ToList();
@@ -184,7 +184,7 @@ public partial class ControlsPage : UserControl, IRefresh
     private void Bind_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not Row row) return;
-        if (row.Key)
+        if (row.IsKey)
         {
             listening = row;
             moving = null;
@@ -223,8 +223,8 @@ public partial class ControlsPage : UserControl, IRefresh
     {
         Row row = listening!;
         // Listening gives up after 12 seconds, for keys as well as devices.
-        if ((DateTime.Now - listenStart).TotalSeconds > 12) { StopListening(row.Key ? "No key pressed; try again." : "Nothing moved; try again."); return; }
-        if (row.Key) return; // keyboard keys are read by BindKey from key events
+        if ((DateTime.Now - listenStart).TotalSeconds > 12) { StopListening(row.IsKey ? "No key pressed; try again." : "Nothing moved; try again."); return; }
+        if (row.IsKey) return; // keyboard keys are read by BindKey from key events
 
         foreach (Device d in devices)
         {
@@ -326,7 +326,7 @@ public partial class ControlsPage : UserControl, IRefresh
     private void Clear_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not Row row) return;
-        if (row.Key) binds.RemoveAll(x => x.IsKey && x.Control == row.Def.Id);
+        if (row.IsKey) binds.RemoveAll(x => x.IsKey && x.Control == row.Def.Id);
         else binds.RemoveAll(x => DeviceBindingOf(x, row.Def.Id));
         ControlMap.Save(binds);
         ShowRows();
@@ -346,7 +346,7 @@ public partial class ControlsPage : UserControl, IRefresh
     public class Row
     {
         public ControlDef Def { get; init; } = null!;
-        public bool Key { get; init; }
+        public bool IsKey { get; init; }
         public string Text { get; set; } = "";
     }
 }
